@@ -1,0 +1,21 @@
+using System.Windows.Controls;
+using System.Windows;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+    {
+        #region Public members
+
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            // Loads the XAML content; without it the view stays empty.
+            this.InitializeComponent();
+        }
+
+        #endregion
+    }
+}
