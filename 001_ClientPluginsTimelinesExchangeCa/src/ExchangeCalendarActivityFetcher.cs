@@ -10,8 +10,7 @@ using Finkit.ManicTime.Shared.Time;
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     /// <summary>
-    /// Supplies activities for the calendar timeline; constructor dependencies are kept but none
-    /// are read by the shown code.
+    /// Supplies activities for the calendar timeline, one day at a time through the importer.
     /// </summary>
     public class ExchangeCalendarActivityFetcher : IActivityFetcher
     {
@@ -36,8 +35,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// Always yields an empty sequence, whatever timeline, date range, query or node behavior
-        /// is passed.
+        /// Walks from endDate down to startDate inclusive, newest activity first within each day;
+        /// the query and node behavior are not used.
         /// </summary>
         public IEnumerable<Activity> Enumerate(
             Timeline timeline,
@@ -46,9 +45,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             string query,
             DefaultNodeBehavior defaultNodeBehavior)
         {
-            // Being an iterator, the method returns an empty sequence rather than null, so callers
-            // can enumerate it without a null check.
-            yield break;
+            var dayStartShift = _globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+            // Results are lazy, so a consumer that stops early skips the older days' requests.
+            for (var day = endDate; day >= startDate; day--)
+            {
+                var activities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, _timelineEntityFactory, _credentials, _office365CalenderService, _IPE,
+                    WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
+                    WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
+                    dayStartShift);
+                foreach (var activity in activities.OrderByDescending(a => a.EndTime))
+                    yield return activity;
+            }
         }
 
 

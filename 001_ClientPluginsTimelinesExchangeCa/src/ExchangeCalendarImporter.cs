@@ -1,22 +1,16 @@
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 using Exchange365WS;
 using Finkit.ManicTime.Client;
-using Finkit.ManicTime.Client.AppSettings;
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.ServerApi;
-using Finkit.ManicTime.Common.Propagation;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.DayStartShifting;
-using Finkit.ManicTime.Shared.DayView;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.IO;
 using Finkit.ManicTime.Shared.Reporting.ActivityReport;
-using Finkit.ManicTime.Shared.TimeProviders;
-using Finkit.ManicTime.Shared.Validation;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
-using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,6 +26,33 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 /// </summary>
 public static class ExchangeCalendarImporter
 {
+    /// <summary>
+    /// Reads one timeline for the day view and the fetcher. A timeline that holds an access token
+    /// first restores the shared cloud credentials from its saved settings.
+    /// </summary>
+    public static Activity[] GetEvents(
+        ExchangeCalendarTimeline timeline,
+        ITimelineEntityFactory timelineEntityFactory,
+        Office365Credentials credentials,
+        Office365CalendarService office365CalenderService,
+        IPE iIpe,
+        DateTime from,
+        DateTime to,
+        TimeSpan dayStartShift)
+    {
+        if (timeline.AccessToken != null)
+            credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+
+        return GetEvents(timeline,
+            () => timelineEntityFactory.Create<Group>(timeline),
+            () => timelineEntityFactory.Create<Activity>(timeline),
+            from,
+            to,
+            office365CalenderService,
+            iIpe.Decrypt,
+            dayStartShift);
+    }
+
     public static Activity[] GetEvents(
         ExchangeCalendarTimeline timeline,
         Func<Group> getNewGroup,
@@ -210,6 +231,13 @@ public static class ExchangeCalendarImporter
             // The item start is converted to local clock time before it is compared with the
             // shifted day start, so both values are on the same clock.
             if (calendarItem.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToClockLocalTime())
+            {
+                continue;
+            }
+
+            // The request's range was widened by a day, so a timed item that lies outside the
+            // range is skipped rather than clipped into it.
+            if (!calendarItem.IsAllDayEvent && (calendarItem.Start.ToClockLocalTime() >= to || calendarItem.End.ToClockLocalTime() <= from))
             {
                 continue;
             }

@@ -16,8 +16,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public class ExchangeCalendarPlugin
 {
     /// <summary>
-    /// One key serves as the timeline type name, the source type name and the translation key,
-    /// which ties the registrations together.
+    /// The translation key of the plug-in's name; the registrations use the type names of
+    /// ExchangeCalendarLoaderPluginConstants.
     /// </summary>
     private const string ExchangeCalendarPluginName = "ManicTime.Plugin.ExchangeCalendar.Name";
 
@@ -32,29 +32,28 @@ public class ExchangeCalendarPlugin
     {
         {
             // Multiple instances are allowed so a user can add one timeline per account.
-            TimelineType timelineType = new(pluginContext.Spec, ExchangeCalendarPluginName, () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Name"))
+            TimelineType timelineType = new TimelineType(pluginContext.Spec, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => translator.GetTranslation(ExchangeCalendarPluginName))
                 .WithAllowMultipleInstances(true);
-            // The two type strings passed here are the same values as the plugin constants; a
-            // stored timeline is matched on them, so they must not change.
-            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(ExchangeCalendarPluginName, () => new ExchangeCalendarTimeline(timelineType, "ManicTime/ExchangeCalendar", "ManicTime/ExchangeCalendar", t => t.TimelineType.GetDefaultDisplayName()));
+            // A stored timeline is matched on the plugin constants, so they must not change.
+            timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, t => t.TimelineType.GetDefaultDisplayName()));
             timelineTypeRegistry.RegisterTimeline(timelineType);
 
             // Activities on this timeline are single-group activities, which matches one group per
             // calendar.
-            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarPluginName, () => new SingleGroupActivity());
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, () => new SingleGroupActivity());
         }
 
         {
             // The number passed after the description is given to the source type as its ordering
             // value.
-            sourceTypeRegistry.RegisterSourceType(new SourceType(ExchangeCalendarPluginName, () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description"), 5)
+            sourceTypeRegistry.RegisterSourceType(new SourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName, () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.Description"), 5)
                 .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)
                 .WithIcon32Path("pack://application:,,,/Finkit.ManicTime.Client.Everything;component/Sources/Mail32.svg")
                 .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.GetDescription")));
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarPluginName, createAddExchangeCalendarSourceTimelineViewModel);
-            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarPluginName, exchangeCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, createAddExchangeCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
 
-            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarPluginName, loader);
+            sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.SourceTypeName, loader);
         }
     }
 }

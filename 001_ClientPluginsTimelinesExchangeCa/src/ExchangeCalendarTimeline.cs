@@ -8,6 +8,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// </summary>
     public class ExchangeCalendarTimeline : Timeline
     {
+        public const string PROPERTY_KEY_IS_AUTH_SUCCESSFUL = "IsAuthSuccessful";
+        public const string PROPERTY_KEY_AUTHENTICATION_ERROR = "AuthenticationError";
+
         public int Color
         {
             // An unset colour reads back as 0 rather than failing.

@@ -96,7 +96,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Renews when the token expires within 30 minutes, so a token that is still valid but
             // close to expiry is replaced before the request; for example, a token valid until
             // 10:20 UTC is renewed at 09:55 UTC.
-            if (_globCredentials.ValidUntil < DateTime.UtcNow.Add(TimeSpan.FromMinutes(minutes)))
+            if (_globCredentials.ValidUntilUtc < DateTime.UtcNow.Add(TimeSpan.FromMinutes(minutes)))
             {
                 // With no stored token cache there is nothing to renew from, so a full sign-in
                 // runs; otherwise the cached sign-in is renewed without prompting.
@@ -122,7 +122,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             // Save token
             timeline.AccessToken = _globCredentials.AccessToken;
-            timeline.ValidUntilUtc = _globCredentials.ValidUntil.FormatIso8601();
+            timeline.ValidUntilUtc = _globCredentials.ValidUntilUtc.FormatIso8601();
 
             // Save token cache
             timeline.SerializedTokenCache = _globCredentials.SerializedTokenCache.Select(x => (int)x).ToArray();

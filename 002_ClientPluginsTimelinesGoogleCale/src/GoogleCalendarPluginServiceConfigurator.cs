@@ -1,5 +1,6 @@
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ManicTime.GoogleCalendar;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -24,6 +25,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 			services.AddSingleton<GoogleCalendarDayViewLoader>();
 			services.AddSingleton<GoogleCalendarImporter>();
 			services.AddSingleton<GoogleCalendarActivityFetcher>();
+			// The wizard view model is transient so each add-timeline dialog starts with a fresh
+			// state.
+			services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
 		}
 	}
 }

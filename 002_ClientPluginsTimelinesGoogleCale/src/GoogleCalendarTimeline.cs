@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             }
             set
             {
-                Properties[av.id(32021)] = value;
+                Properties[av.id(32122)] = value;
             }
         }
 
@@ -42,7 +42,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             }
             set
             {
-                Properties[av.id(32248)] = value;
+                Properties[av.id(32232)] = value;
             }
         }
 

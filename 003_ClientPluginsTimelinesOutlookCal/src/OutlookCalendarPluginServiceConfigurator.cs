@@ -11,6 +11,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // whole container lifetime; they must not hold per-timeline state.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

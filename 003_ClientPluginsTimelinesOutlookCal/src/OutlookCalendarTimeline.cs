@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 using System;
 using System.Collections.Generic;
 
@@ -48,10 +48,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         }
 
         public OutlookCalendarTimeline(
-            Oblatix.ManicTime.Plugins.Timelines.TimelineType timelineType, 
+            Finkit.ManicTime.Plugins.Timelines.TimelineType timelineType, 
             string typeName, 
             string genericTypeName, 
-            Func<Oblatix.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
+            Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName)
             : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         {
         }

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Client.Services;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
@@ -273,9 +272,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             try
             {
-                var exchangeTimeline = State.EditedTimeline != null ? (ExchangeCalendarTimeline)State.EditedTimeline : (ExchangeCalendarTimeline)_timelineFactory.Create("ClientPlugins.ExchangeCalendar", "ClientPlugins.ExchangeCalendar");
+                var exchangeTimeline = State.EditedTimeline != null ? (ExchangeCalendarTimeline)State.EditedTimeline : (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
                 if (State.EditedTimeline == null)
-                    exchangeTimeline.SourceTypeName = "ClientPlugins.ExchangeCalendar";
+                    exchangeTimeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 exchangeTimeline.DisplayName = String.IsNullOrEmpty(Title) ? Translation.Current["Wizard_TimelineSetup_Blank_TimelineTitleEmpty"] : Title;
                 // An empty interval falls back to 300 seconds, the same as the constructor's
                 // default. "300" gives a 5 minute interval.

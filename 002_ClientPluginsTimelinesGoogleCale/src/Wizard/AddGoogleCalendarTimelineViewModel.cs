@@ -1,12 +1,11 @@
 using ClientPlugins.Timelines.GoogleCalendar.Entities;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Shared;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3.Data;
 using ManicTime.GoogleCalendar;
@@ -315,11 +314,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // A new timeline cannot be created before sign-in has succeeded.
                 if (_userCredential == null)
                     return false;
-                timeline = (GoogleCalendarTimeline)_timelineFactory.Create("GoogleCalendar", "GoogleCalendar");
+                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
                 timeline.SourceAddress = "";
                 // Ties the timeline to the credential stored under this page's key.
                 timeline.TimelineKey = _timelineKey;
-                timeline.SourceTypeName = "GoogleCalendar";
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
             else
                 timeline = (GoogleCalendarTimeline)State.EditedTimeline;

@@ -1,8 +1,8 @@
 using System.Windows.Controls;
 using System.Windows;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Main.Views;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 {
