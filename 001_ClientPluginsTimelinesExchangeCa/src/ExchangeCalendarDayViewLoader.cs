@@ -51,11 +51,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                     try
                     {
+                        // Each timeline's meetings come through the importer; the first one that
+                        // fails fails the whole load.
                         var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
                         // Keys stay the same timeline instances the caller passed, so it can look
-                        // results up by them. Each timeline's meetings come through the importer;
-                        // the first one that fails fails the whole load.
+                        // results up by them.
                         Dictionary<Timeline, DayViewLoadResult> allResults = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(
                             ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)a, _timelineEntityFactory, _credentials, _office365CalenderService, _IPE, fromLocalTime, toLocalTime, dayStartShift),
                             new Folder[0], null));

@@ -88,7 +88,6 @@ namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
             var collection = new ServiceCollection();
             collection.AddSingleton(context);
             collection.AddSingleton(Settings);
-            collection.AddSingleton(Registry);
             collection.AddSingleton<ITimelineTypeRegistry>(Registry);
             collection.AddSingleton<ISourceTypeRegistry>(Registry);
             collection.AddSingleton<ITimelineFactory>(Registry);

@@ -20,14 +20,10 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public Timeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
         {
             TimelineType = timelineType;
-            TypeName = typeName;
-            GenericTypeName = genericTypeName;
             DisplayName = getDefaultDisplayName(this);
         }
 
         public TimelineType TimelineType { get; }
-        public string TypeName { get; }
-        public string GenericTypeName { get; }
         public ConcurrentDictionary<string, object> Properties { get; } = new();
         public string DisplayName { get; set; }
         public TimeSpan UpdateInterval { get; set; }
@@ -48,12 +44,10 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public TimelineType(string spec, string typeName, Func<string> getDisplayName)
         {
-            Spec = spec;
             TypeName = typeName;
             this.getDisplayName = getDisplayName;
         }
 
-        public string Spec { get; }
         public string TypeName { get; }
         public bool AllowMultipleInstances { get; private set; }
 

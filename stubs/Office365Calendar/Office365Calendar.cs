@@ -2,7 +2,6 @@
 // It reads one mailbox from Office365Calendar.json in the plug-in's content folder instead of
 // asking Microsoft's service, and answers nothing without an access token.
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.Office365Calendar.Models;
@@ -76,17 +75,13 @@ namespace ManicTime.Office365Calendar
         /// <summary>
         /// The calendar's items that overlap the range, whose bounds are local times.
         /// </summary>
-        public async IAsyncEnumerable<CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId, DateTime from, DateTime to,
-            [EnumeratorCancellation] CancellationToken cancellationToken = default)
+        public IAsyncEnumerable<CalendarItem> GetCalendarItemsForCalendar(string accessToken, string calendarId, DateTime from, DateTime to)
         {
             var mailbox = ReadMailbox(accessToken);
             var timeZone = TimeZoneInfo.FindSystemTimeZoneById(mailbox.TimeZone);
-            foreach (var item in mailbox.Calendars.Single(c => c.Id == calendarId).Items)
-            {
-                if (CalendarItemService.GetTimes(item, timeZone, from, to) != null)
-                    yield return item;
-            }
-            await Task.CompletedTask;
+            return mailbox.Calendars.Single(c => c.Id == calendarId).Items
+                .Where(item => CalendarItemService.GetTimes(item, timeZone, from, to) != null)
+                .ToAsyncEnumerable();
         }
 
         public Task<Office365TimeZone> GetCalendarTimeZoneSetting(string accessToken)
