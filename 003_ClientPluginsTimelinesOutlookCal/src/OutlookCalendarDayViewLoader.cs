@@ -31,11 +31,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {
+                var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
                 foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
                     try
                     {
-                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => GetDayViewLoadResult((OutlookCalendarTimeline)a, fromLocalTime, toLocalTime)), null);
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => GetDayViewLoadResult((OutlookCalendarTimeline)a, fromLocalTime, toLocalTime, dayStartShift)), null);
                     }
                     catch (Exception exception)
                     {
@@ -45,7 +46,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             });
         }
 
-        private DayViewLoadResult GetDayViewLoadResult(OutlookCalendarTimeline timeline, DateTime fromLocalTime, DateTime toLocalTime)
+        private DayViewLoadResult GetDayViewLoadResult(OutlookCalendarTimeline timeline, DateTime fromLocalTime, DateTime toLocalTime, TimeSpan dayStartShift)
         {
             // The importer takes its bounds in UTC.
             var activities = OutlookCalendarImporter.GetEvents(timeline.OutlookCalendars, timeline.UseCategories,
@@ -53,7 +54,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 () => timelineEntityFactory.Create<Activity>(timeline),
                 fromLocalTime.ToUniversalTime(),
                 toLocalTime.ToUniversalTime(),
-                globalAppSettings.GetSnapshot().GetDayStartShift());
+                dayStartShift);
             return new DayViewLoadResult(activities, new Folder[0], null);
         }
     }
