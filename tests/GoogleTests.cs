@@ -99,4 +99,19 @@ public class GoogleTests
         Assert.Equal(["Work", "Home", "Team"], wizard.CalendarList.Select(c => c.Name));
         Assert.True(wizard.ConnectionSuccessful);
     }
+
+    [Fact]
+    public void Wizard_EditingWhileTheCalendarListFailsShowsTheError()
+    {
+        using var host = new PluginHost(TestData.DataDir());
+        var timeline = (GoogleCalendarTimeline)TestData.NewTimeline(host, GoogleCalendarPlugin.TimelineTypeName);
+        timeline.TimelineKey = "ann";
+        var wizard = (AddGoogleCalendarTimelineViewModel)host.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.SourceTypeName]();
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = timeline };
+
+        wizard.OnViewLoaded(false);
+
+        Assert.IsType<FileNotFoundException>(wizard.Error);
+        Assert.False(wizard.ConnectionSuccessful);
+    }
 }

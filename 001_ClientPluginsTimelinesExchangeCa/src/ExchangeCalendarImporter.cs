@@ -218,10 +218,8 @@ public static class ExchangeCalendarImporter
     {
         var group = Groups();
         group.Color = ColorHelper.RgbValuesToColor(0xe1, 0xbe, 0xe7);
-        // DisplayKey is copied before DisplayName is set, so it keeps whatever name the new group
-        // already had.
-        group.DisplayKey = group.DisplayName;
         group.DisplayName = "Exchange Calendar";
+        group.DisplayKey = group.DisplayName;
         group.SourceId = "Exchange Calendar";
 
         var eventList = new List<Activity>();

@@ -170,7 +170,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var rootFolder = outlookInstance.GetType().InvokeMember("Folders", System.Reflection.BindingFlags.GetProperty, null, outlookInstance, Array.Empty<object>());
                 var activities = new List<Activity>();
                 var groups = new OutlookGroups();
-                var activeExplorer = outlookInstance.GetType().InvokeMember("ActiveExplorer", System.Reflection.BindingFlags.InvokeMethod, null, outlookInstance, new object[] { "MAPI" });
+                var activeExplorer = outlookInstance.GetType().InvokeMember("GetNamespace", System.Reflection.BindingFlags.InvokeMethod, null, outlookInstance, new object[] { "MAPI" });
 
                 // GetColor
                 Group group = default;
@@ -187,7 +187,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         group = getNewGroup();
                         group.DisplayName = category.GetType().InvokeMember("Name", System.Reflection.BindingFlags.GetProperty, null, category, Array.Empty<object>()).ToString();
                         group.DisplayKey = group.DisplayName;
-                        group.Color = OutlookGroups.MapOutlookColorToColor((int)category.GetType().InvokeMember("Color", System.Reflection.BindingFlags.GetProperty, null, category, Array.Empty<object>()));
+                        // A category with no colour (outside 0-25) keeps the new group's colour.
+                        var outlookColor = (int)category.GetType().InvokeMember("Color", System.Reflection.BindingFlags.GetProperty, null, category, Array.Empty<object>());
+                        if (outlookColor >= 0 && outlookColor <= 25)
+                            group.Color = OutlookGroups.MapOutlookColorToColor(outlookColor);
                         group.SourceId = group.DisplayName;
                         groups.Add(group);
                     }
@@ -319,6 +322,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         item = folderItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.InvokeMethod, null, folderItems, Array.Empty<object>());
                     }
 
+                    Marshal.ReleaseComObject(folderItems);
                     Marshal.ReleaseComObject(folderCalendarItems);
                     Marshal.ReleaseComObject(calendarFolder);
                 }

@@ -340,10 +340,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // Cancel does anything only while a sign-in is in progress, and in that case it also
             // closes the wizard.
-            if (_cancellationTokenSource != null)
+            // Read once: the sign-in's finally may clear the field on a pool thread meanwhile.
+            var cancellationTokenSource = _cancellationTokenSource;
+            if (cancellationTokenSource != null)
             {
-                _cancellationTokenSource.Cancel();
-                _cancellationTokenSource.Dispose();
+                cancellationTokenSource.Cancel();
+                cancellationTokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
             }
         }

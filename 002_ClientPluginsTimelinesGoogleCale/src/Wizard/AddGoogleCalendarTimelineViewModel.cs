@@ -220,8 +220,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = !string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ?
                     State.EditedTimeline.DisplayName : Translation.Current["Google_TimelineTitle"];
                 // An edited timeline already has a stored credential, so its calendars are loaded
-                // straight away with no sign-in.
-                await UpdateConnectionStatus();
+                // straight away with no sign-in. A failed request is shown, not thrown.
+                try
+                {
+                    await UpdateConnectionStatus();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
             // Sign-in is only offered for new timelines. An edited timeline keeps its existing
             // key.
