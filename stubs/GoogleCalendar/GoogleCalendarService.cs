@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using ClientPlugins.Timelines.GoogleCalendar.Entities;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Auth.OAuth2.Flows;
 using Google.Apis.Auth.OAuth2.Responses;
@@ -49,7 +50,7 @@ namespace ManicTime.GoogleCalendar
                 {
                     Id = c.Id,
                     Title = c.Summary,
-                    Color = int.Parse(c.BackgroundColor.TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture),
+                    Color = ColorHelper.ToRgb(c.BackgroundColor),
                     CalendarEvents = (account.Events.GetValueOrDefault(c.Id)?.Items ?? [])
                         .Select(e => new GoogleCalendarEvent
                         {
