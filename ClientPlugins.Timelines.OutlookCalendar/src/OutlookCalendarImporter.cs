@@ -170,7 +170,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var rootFolder = outlookInstance.GetType().InvokeMember("Folders", System.Reflection.BindingFlags.GetProperty, null, outlookInstance, Array.Empty<object>());
                 var activities = new List<Activity>();
                 var groups = new OutlookGroups();
-                var activeExplorer = outlookInstance.GetType().InvokeMember("GetNamespace", System.Reflection.BindingFlags.InvokeMethod, null, outlookInstance, new object[] { "MAPI" });
+                var mapiNamespace = outlookInstance.GetType().InvokeMember("GetNamespace", System.Reflection.BindingFlags.InvokeMethod, null, outlookInstance, new object[] { "MAPI" });
 
                 // GetColor
                 Group group = default;
@@ -179,8 +179,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 // the default group of each calendar.
                 try
                 {
-                    var enumerator = (System.Collections.IEnumerable)activeExplorer.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, activeExplorer, Array.Empty<object>());
-                    foreach (var category in enumerator)
+                    var outlookCategories = (System.Collections.IEnumerable)mapiNamespace.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, mapiNamespace, Array.Empty<object>());
+                    foreach (var category in outlookCategories)
                     {
                         // One group per category, keyed by name; GetGroup matches on DisplayName,
                         // so a category's group is found by exact, case-sensitive name.
@@ -194,7 +194,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         group.SourceId = group.DisplayName;
                         groups.Add(group);
                     }
-                    Marshal.ReleaseComObject(enumerator);
+                    Marshal.ReleaseComObject(outlookCategories);
                 }
                 catch (COMException) { }
 
@@ -207,7 +207,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // A null id selects the default calendar folder (folder type 9); otherwise the
                     // folder is looked up by id in the root folder collection.
                     var calendarFolder = outlookCalendar.OutlookCalendarId == null ?
-                                          activeExplorer.GetType().InvokeMember("GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, null, activeExplorer, new object[] { 9 }) :
+                                          mapiNamespace.GetType().InvokeMember("GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, null, mapiNamespace, new object[] { 9 }) :
                                           rootFolder.GetType().InvokeMember("Item", System.Reflection.BindingFlags.InvokeMethod, null, rootFolder, new object[] { outlookCalendar.OutlookCalendarId });
 
                     var folderCalendarItems = calendarFolder.GetType().InvokeMember("Items", System.Reflection.BindingFlags.InvokeMethod, null, calendarFolder, null);
@@ -234,7 +234,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     // Subject groups are keyed case-insensitively by lowercasing, and the
                     // dictionary is rebuilt per calendar, so the same subject in two calendars
                     // yields two separate groups.
-                    Dictionary<string, Group> groupsByCategory = new Dictionary<string, Group>();
+                    Dictionary<string, Group> groupsBySubject = new Dictionary<string, Group>();
 
                     // GetFirst/GetNext walk the restricted collection; each item is released
                     // before moving to the next one to avoid holding COM references.
@@ -272,18 +272,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             else
                             {
                                 var key = itemSubject;
-                                if (!groupsByCategory.ContainsKey(key.ToLower()))
+                                if (!groupsBySubject.ContainsKey(key.ToLower()))
                                 {
-                                    var randomGroup = getNewGroup();
-                                    randomGroup.DisplayName = key;
-                                    randomGroup.DisplayKey = randomGroup.DisplayName;
+                                    var subjectGroup = getNewGroup();
+                                    subjectGroup.DisplayName = key;
+                                    subjectGroup.DisplayKey = subjectGroup.DisplayName;
                                     // The colour is derived from the subject text, so the same
                                     // subject is expected to get the same colour on each run.
-                                    randomGroup.Color = RandomColorGenerator.GetRandomColor(key);
-                                    randomGroup.SourceId = key;
-                                    groupsByCategory.Add(key.ToLower(), randomGroup);
+                                    subjectGroup.Color = RandomColorGenerator.GetRandomColor(key);
+                                    subjectGroup.SourceId = key;
+                                    groupsBySubject.Add(key.ToLower(), subjectGroup);
                                 }
-                                activity.Group = groupsByCategory[key.ToLower()];
+                                activity.Group = groupsBySubject[key.ToLower()];
                             }
 
                             // Location comes first and busy status on its own line; if either is
@@ -297,9 +297,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             // This value is overwritten a few lines below by the formatted
                             // tooltip.
                             activity.TooltipDescription = description;
-                            var name = description;
-                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(name);
-                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(name);
+                            activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+                            activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
 
                             // All-day items cover the whole requested period and are marked
                             // inactive; timed items are clipped to it, so an item from 08:00 to
@@ -327,7 +326,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     Marshal.ReleaseComObject(calendarFolder);
                 }
 
-                Marshal.ReleaseComObject(activeExplorer);
+                Marshal.ReleaseComObject(mapiNamespace);
                 Marshal.ReleaseComObject(rootFolder);
 
                 return activities.ToArray();
