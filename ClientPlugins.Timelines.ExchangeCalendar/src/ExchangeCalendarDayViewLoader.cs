@@ -47,7 +47,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 () =>
                 {
                     //report to the caller that we are starting with the query now
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null); ;
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
 
                     try
                     {

@@ -15,8 +15,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Exchange365WS;
-using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
@@ -73,10 +71,10 @@ public static class ExchangeCalendarImporter
                 // fetched; they are clipped back to the range afterwards.
                 var items = ExchangeCalendarService.GetCalendarItems((string)username,
                     decryptPassword((string)password),
-                    from.AddDays(0),
-                    to.AddDays(1 ));
+                    from,
+                    to.AddDays(1));
                 return GetEvents(getNewActivity: getNewActivity,
-                                Groups: getNewGroup,
+                                getNewGroup: getNewGroup,
                                 items: items.ToArray(),
                                 from: from,
                                 to: to,
@@ -90,7 +88,7 @@ public static class ExchangeCalendarImporter
         {
             // The calendar fetch is started before the time zone is read so both requests can run
             // at once; both are then awaited by blocking on Result.
-            ValueTask<CalendarWithItems[]> eventGetterTask = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(0), to.AddDays(1), timeline)
+            ValueTask<CalendarWithItems[]> eventGetterTask = office365CalenderService.GetSelectedCalendarsWithItems(from, to.AddDays(1), timeline)
             .ToArrayAsync();
 
 
@@ -98,7 +96,7 @@ public static class ExchangeCalendarImporter
             Office365TimeZone timezone = office365CalenderService.GetTimezoneSetting(timeline).Result;
             CalendarWithItems[] calendarWithItems = eventGetterTask.Result;
             return GetEvents(getNewActivity: getNewActivity,
-                            Groups: getNewGroup,
+                            getNewGroup: getNewGroup,
                             calendarWithItems: calendarWithItems,
                             from: from,
                             to: to,
@@ -109,7 +107,7 @@ public static class ExchangeCalendarImporter
         throw new Exception("Error while authenticating");
     }
 
-    private static Activity[] GetEvents(Func<Activity> getNewActivity, Func<Group> Groups, CalendarWithItems[] calendarWithItems, DateTime from, DateTime to, TimeSpan dayStartShift, Office365TimeZone timezone, bool shouldUseAllCalendars)
+    private static Activity[] GetEvents(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarWithItems[] calendarWithItems, DateTime from, DateTime to, TimeSpan dayStartShift, Office365TimeZone timezone, bool shouldUseAllCalendars)
     {
 
         // Event times come back in the account's mailbox time zone, so that zone's ID must exist
@@ -124,11 +122,11 @@ public static class ExchangeCalendarImporter
             {
                 // A new group is created for each calendar even in the shared case; all of them
                 // carry the same source ID and display name.
-                currentGroup = Groups().WithSingleGroup();
+                currentGroup = getNewGroup().WithSingleGroup();
             }
             else
             {
-                currentGroup = Groups().WithSingleGroup(
+                currentGroup = getNewGroup().WithSingleGroup(
                 name: calendarWithItem.CalendarData.Name,
                 color: calendarWithItem.CalendarData.Color);
             }
@@ -157,7 +155,7 @@ public static class ExchangeCalendarImporter
                 // Label format is "Subject(Location)[Tag1, Tag2]"; the parts in brackets are left
                 // out when empty.
                 activity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location?.DisplayName) ? "" : "(" + item.Location.DisplayName + ")") +
-                    (item.Categories != null && item.Categories.Count > 0 ? "[" + string.Join(", ", (List<object>)item.Categories) + "]" : "");
+                    (item.Categories != null && item.Categories.Count > 0 ? "[" + string.Join(", ", item.Categories) + "]" : "");
                 string name = item.Subject;
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(name);
                 activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(name);
@@ -214,9 +212,9 @@ public static class ExchangeCalendarImporter
     /// Mail-server path: every item goes into one fixed group because this source has no
     /// per-calendar data.
     /// </summary>
-    private static Activity[] GetEvents(Func<Activity> getNewActivity, Func<Group> Groups, CalendarItemType[] items, DateTime from, DateTime to, TimeSpan dayStartShift)
+    private static Activity[] GetEvents(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] items, DateTime from, DateTime to, TimeSpan dayStartShift)
     {
-        var group = Groups();
+        var group = getNewGroup();
         group.Color = ColorHelper.RgbValuesToColor(0xe1, 0xbe, 0xe7);
         group.DisplayName = "Exchange Calendar";
         group.DisplayKey = group.DisplayName;

@@ -25,7 +25,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private string _updateInterval;
         private string _title;
         private bool _connectionStatusVisible;
-        private bool _IsAuthSuccess;
+        private bool _isAuthSuccess;
         private Exception _error;
         private bool _noCalendarsSelectedMessageVisible;
         private string _connectionErrorHelpTopic;
@@ -77,13 +77,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         public bool IsAuthSuccess
         {
-            get { return _IsAuthSuccess; }
+            get { return _isAuthSuccess; }
             set
             {
-                if (_IsAuthSuccess == value)
+                if (_isAuthSuccess == value)
                     return;
 
-                _IsAuthSuccess = value;
+                _isAuthSuccess = value;
                 OnPropertyChanged("IsAuthSuccess");
             }
         }
@@ -214,9 +214,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     // (flag set in OnViewLoaded) passes false and a new one passes true.
                     // ConfigureAwait(false) lets the code after each await run off the UI thread,
                     // which is why the Next button update below goes through the dispatcher.
-                    var task = _authentication.RefreshTokenSilentlyAsync(!_refreshTokenSilently, _cancellationTokenSource.Token).ConfigureAwait(false);
-
-                    await task;
+                    await _authentication.RefreshTokenSilentlyAsync(!_refreshTokenSilently, _cancellationTokenSource.Token).ConfigureAwait(false);
                     await PopulateCalendarListAsync().ConfigureAwait(false);
                     IsAuthSuccess = true;
                 }
@@ -359,10 +357,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             // The check runs on a pool thread but immediately marshals back to the UI thread,
             // because ConfigureTimeline reads bound properties and may show a message box.
-            return Task.Run(() => CheckIfCanMoveToNextPageAsync());
+            return Task.Run(() => CheckIfCanMoveToNextPage());
         }
 
-        private bool CheckIfCanMoveToNextPageAsync()
+        private bool CheckIfCanMoveToNextPage()
         {
             return Application.Current.Dispatcher.Invoke(new Func<bool>(() =>
             {
