@@ -38,7 +38,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
       // fetched. Results are lazy, so a consumer that stops early skips the older days' requests.
       for (var day = endDate; day >= startDate; day--)
       {
-        var preActivities = this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,
+        var preActivities = this.googleCalendarImporter.GetEvents(timeline.TimelineKey,
           () => this.timelineEntityFactory.Create<Group>(timeline),
           () => this.timelineEntityFactory.Create<Activity>(timeline),
           ((GoogleCalendarTimeline)timeline).CalendarsToShow,

@@ -59,7 +59,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
     DayViewLoadResult GetDayViewLoadResult(Timeline timeline, DateTime fromLocalTime, DateTime toLocalTime)
     {
-      var googleEvents = this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,
+      var googleEvents = this.googleCalendarImporter.GetEvents(timeline.TimelineKey,
         () => this.timelineEntityFactory.Create<Group>(timeline),
         () => this.timelineEntityFactory.Create<Activity>(timeline),
         ((GoogleCalendarTimeline)timeline).CalendarsToShow,

@@ -63,14 +63,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 							// An all-day event that starts after the shifted start of the period's
 							// first day is dropped.
 							if (DateTimeHelper.FromUnshiftedDateTime(start.DateTime)
-								> from.AsStartDate((TimeSpan)dayStartShift))
+								> from.AsStartDate(dayStartShift))
 							{
 								return false;
 							}
 
 							var end = e.EndTime;
 							return DateTimeHelper.FromUnshiftedDateTime(end.DateTime)
-								>= to.AsStartDate((TimeSpan)dayStartShift);
+								>= to.AsStartDate(dayStartShift);
 						})
 						.Select(e =>
 						{
@@ -92,10 +92,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 								// Clips to the period, e.g. an event 08:00–18:00 asked for
 								// 09:00–17:00 becomes 09:00–17:00.
 								activity.StartTime = from > e.StartTime.DateTime
-									? (DateTimeOffset)from
+									? from
 									: e.StartTime.DateTime;
 								activity.EndTime = to < e.EndTime.DateTime
-									? (DateTimeOffset)to
+									? to
 									: e.EndTime.DateTime;
 							}
 
