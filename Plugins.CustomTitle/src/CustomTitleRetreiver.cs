@@ -32,7 +32,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
 
     private string localRulesFilePath;
     private string commonRulesFilePath;
-    private Rule[] commonRules;
+    private Rule[] rules;
     private CustomTitleFileWatcher fileWatcher;
     private readonly object cacheLock = new();
 
@@ -59,7 +59,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
     /// same process they are tried before shared ones; Union drops only identical Rule references,
     /// so every loaded rule is kept.
     /// </summary>
-    private Rule[] Rules => commonRules ??= LoadRules(LocalRulesFilePath).Union(LoadRules(CommonRulesFilePath)).ToArray();
+    private Rule[] Rules => rules ??= LoadRules(LocalRulesFilePath).Union(LoadRules(CommonRulesFilePath)).ToArray();
 
     public CustomTitleRetreiver(string commonRulesDir, string localRulesDir,
         JumpListRecentFileRetriever jumpListRecentFileRetriever)
@@ -248,7 +248,7 @@ public class CustomTitleRetreiver : IDocumentRetreiver, IDisposable
         {
             // Clearing the field makes the next GetDocument reload both local and shared files.
             // The lock keeps a request from seeing a half-cleared state during a reload.
-            commonRules = null;
+            rules = null;
         }
     }
 
